@@ -90,7 +90,7 @@ namespace NORROTO
                 var v_certstatus = SecurityHelpers.ValidateCertificate(NORROTOConfiguration.NORROTO_Catalog);
                 v_msg = $@"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}][INF] Certificate Status on Security Catalog : {Enum.GetName(typeof(SecurityHelpers.ValidateCertStatus), v_certstatus)}";
                 Console.WriteLine(v_msg);
-                if (v_certstatus != SecurityHelpers.ValidateCertStatus.Trusted)
+                if (v_certstatus != SecurityHelpers.ValidateCertStatus.Valid)
                 {
                     SecurityHelpers.ManageCertificate(v_NORROTO_AssemblyPath, ref NORROTOConfiguration.cert_res);
                     LogHelpers.CloseLogFile();
