@@ -17,7 +17,7 @@ namespace Windows.Foundation
 
 namespace Windows.Media.MediaProperties
 {
-    public enum AudioEncodingQuality { Auto, High, Medium, Low }
+    public enum AudioEncodingQuality { Auto }
 
     public sealed class MediaEncodingProfile
     {
@@ -34,7 +34,7 @@ namespace Windows.Media.MediaProperties
 
 namespace Windows.Media.Capture
 {
-    public enum StreamingCaptureMode { AudioAndVideo, Audio, Video }
+    public enum StreamingCaptureMode { Audio = 1 }
 
     public sealed class MediaCaptureInitializationSettings
     {
