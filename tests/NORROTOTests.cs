@@ -8,6 +8,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using NORROTO;
 using NORROTO.Utilities;
@@ -167,11 +168,15 @@ namespace Tests
         [Fact]
         public void InstallScriptThatOutlivesTheTimeoutIsKilled()
         {
-            string script = Write("install.cmd", "sleep 5\nexit 0\n");
+            string script = Write("install.cmd", "(sleep 2; echo late > late.txt)\nexit 0\n");
             NORROTOConfiguration.NORROTO_Timeout = 500;
             var watch = Stopwatch.StartNew();
             Assert.NotEqual(0, NORROTOHelpers.ExecuteInstaller(script, new List<string>()));
-            Assert.InRange(watch.ElapsedMilliseconds, 500, 4000);
+            Assert.InRange(watch.ElapsedMilliseconds, 500, 1500);
+
+            // What the script started is killed with it
+            Thread.Sleep(2500);
+            Assert.False(File.Exists(Path.Combine(folder, "late.txt")));
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 
 namespace QuariLor
 {
@@ -15,7 +16,7 @@ namespace QuariLor
             {
                 switch (line.Trim())
                 {
-                    case "record": core.StartRecord(); break;
+                    case "record": core.StartRecord().ContinueWith(task => Console.WriteLine($"Recording failed: {task.Exception.InnerException.Message}"), TaskContinuationOptions.OnlyOnFaulted); break;
                     case "stop": core.StopRecord(); break;
                     case "play": core.Play(); break;
                     case "pause": core.Pause(); break;

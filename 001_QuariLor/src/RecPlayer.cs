@@ -15,7 +15,7 @@ namespace QuariLor
     {
         void Pause();
         void Play();
-        void StartRecord();
+        Task StartRecord();
         void StopRecord();
     }
 
@@ -125,15 +125,14 @@ namespace QuariLor
                 };
                 await capture.InitializeAsync(captureSetting);
 
+                // Raised off the UI thread: the timer stops the recording at its next tick
                 capture.RecordLimitationExceeded += (MediaCapture sender) =>
                 {
-                    record = false;
-                    throw new Exception("Record Limitation Exceeded ");
+                    totalTime = nowTime;
                 };
                 capture.Failed += (MediaCapture sender, MediaCaptureFailedEventArgs errorEventArgs) =>
                 {
-                    record = false;
-                    throw new Exception(string.Format("Code: {0}. {1}", errorEventArgs.Code, errorEventArgs.Message));
+                    totalTime = nowTime;
                 };
             }
             catch (Exception handleException)
@@ -150,7 +149,7 @@ namespace QuariLor
 
             return true;
         }
-        public async void StartRecord()// https://stackoverflow.com/questions/26187405/record-audio-in-wav-using-mediacapture-and-startrecordtostreamasync 
+        public async Task StartRecord()// https://stackoverflow.com/questions/26187405/record-audio-in-wav-using-mediacapture-and-startrecordtostreamasync 
         {
             {
                 this.mp3MediaElement.Source = null; // 重要，怕buffer有鎖，不設為空一連續錄音會有問題
@@ -173,6 +172,7 @@ namespace QuariLor
                 }
                 catch (Exception)
                 {
+                    throw;
                 }
             }
         }
@@ -196,6 +196,7 @@ namespace QuariLor
                     }
                     catch (Exception)
                     {
+                        this.RaisePropertyChanged("IsRecording");
                     }
                 }
             }

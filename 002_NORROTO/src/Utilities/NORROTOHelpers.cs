@@ -92,7 +92,8 @@ namespace NORROTO.Utilities
                     {
                         try
                         {
-                            installProcess.Kill();
+                            KillProcessTree(installProcess.Id);
+                            installProcess.WaitForExit();
                         }
                         catch (Exception ke)
                         {
@@ -177,6 +178,7 @@ namespace NORROTO.Utilities
             process.EnableRaisingEvents = true;
             process.Exited += (sender, eventArgs) =>
             {
+                NORROTOConfiguration.installscriptPID = 0;
                 cancelManager.Cancel();
                 Thread.Sleep(3000);
             };
@@ -218,6 +220,8 @@ namespace NORROTO.Utilities
         private static void HandleFormClosed()
         {
             string _funName = MethodBase.GetCurrentMethod().Name;
+            // The window also closes when the install script has ended: ExecuteInstaller then hands back its exit code
+            if (NORROTOConfiguration.installscriptPID == 0) return;
             Console.WriteLine(string.Format("[{0:yyyy-MM-dd HH:mm:ss}][INF][{1}] NORROTO GUI Closed", DateTime.Now, _funName));
             Console.WriteLine(string.Format("[{0:yyyy-MM-dd HH:mm:ss}][ACT][{1}] Manage Certificate for IXVEVO Signature", DateTime.Now, _funName));
             SecurityHelpers.ManageCertificate(Assembly.GetExecutingAssembly().Location, ref NORROTOConfiguration.cert_res);
@@ -228,15 +232,31 @@ namespace NORROTO.Utilities
                 {
                     using (Process installscript = Process.GetProcessById(NORROTOConfiguration.installscriptPID))
                     {
-                        installscript?.Kill();
+                        KillProcessTree(installscript.Id);
                         installscript?.WaitForExit();
                         installscript?.Close();
                     }
                 }
-                catch (ArgumentException _) {}
+                catch (Exception _) {}
             }
 
-            Environment.Exit(0);
+            Environment.Exit(0x9d);
+        }
+        /// <summary>
+        /// This function is used for ending NORROTO's postinstall together with every process it started
+        /// </summary>
+        /// <param name="processId">NORROTO Postinstall process ID</param>
+        private static void KillProcessTree(int processId)
+        {
+            ProcessStartInfo taskkill = new ProcessStartInfo(Environment.ExpandEnvironmentVariables("%WINDIR%\\System32\\taskkill.exe"), $"/PID {processId} /T /F")
+            {
+                UseShellExecute = false,
+                CreateNoWindow = true
+            };
+            using (Process killProcess = Process.Start(taskkill))
+            {
+                killProcess.WaitForExit();
+            }
         }
         private static ProgressBar CreateProgressBar()
         {
