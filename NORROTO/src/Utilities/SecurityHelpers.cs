@@ -217,8 +217,8 @@ namespace NORROTO.Utilities
                         string strSubject = x509Certificate.Subject;
                         Console.WriteLine($"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}][INF][{szFncName}] Cert Subject on File - {targetFile} : {strSubject}");
 
-                        List<string> list2 = strSubject.Split(',').Select(t => t.Trim()).ToList();
-                        bool isSignedByOurCert = list2.SequenceEqual(NORROTOConfiguration.HP_Subject_2024, StringComparer.OrdinalIgnoreCase) || list2.SequenceEqual(NORROTOConfiguration.HP_Subject_2023, StringComparer.OrdinalIgnoreCase);
+                        List<string> subjectParts = strSubject.Split(',').Select(t => t.Trim()).ToList();
+                        bool isSignedByOurCert = subjectParts.SequenceEqual(NORROTOConfiguration.HP_Subject_2024, StringComparer.OrdinalIgnoreCase) || subjectParts.SequenceEqual(NORROTOConfiguration.HP_Subject_2023, StringComparer.OrdinalIgnoreCase);
                         Console.WriteLine($"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}][INF][{szFncName}] Cert Signer on File - {targetFile} : {(isSignedByOurCert ? "IXVEVO Inc." : "non-IXVEVO")}");
 
                         if (isSignedByOurCert)
