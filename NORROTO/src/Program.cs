@@ -34,7 +34,7 @@ namespace NORROTO
             #region Print NORROTO Process Start
             v_msg = $@"==================== IXVEVO Update Package Start : {DateTime.Now:yyyy-MM-dd HH:mm:ss} ====================";
             Console.WriteLine(v_msg);
-            v_msg = string.Format($" - LogPath : {NORROTOConfiguration.NORROTO_LogFile}\n - GUIMode : {NORROTOConfiguration.NORROTO_GUImode}\n - Timeout : {NORROTOConfiguration.NORROTO_Timeout}");
+            v_msg = $" - LogPath : {NORROTOConfiguration.NORROTO_LogFile}\n - GUIMode : {NORROTOConfiguration.NORROTO_GUImode}\n - Timeout : {NORROTOConfiguration.NORROTO_Timeout}";
             if (v_params_list.Count > 0)
             {
                 foreach (var v_parameter in v_params_list)

@@ -49,7 +49,6 @@ namespace QuariLor
             this.mp3MediaElement.Source = MediaSource.CreateFromUri(new System.Uri("ms-appx:///Assets/front_left.wav"));
             this.mp3MediaElement.MediaPlayer.CommandManager.IsEnabled = false;
 
-            var waveSrc = this.mp3MediaElement.MediaPlayer;
             // We need not to play, but to fit paybackSession.
             this.mp3MediaElement.Source = null;
 
@@ -73,13 +72,13 @@ namespace QuariLor
             }
             else if (IsPlaying)
             {
-                nowTime = (long)Convert.ToDouble(this.mp3MediaElement.MediaPlayer.PlaybackSession.Position.TotalMilliseconds);
+                nowTime = (long)this.mp3MediaElement.MediaPlayer.PlaybackSession.Position.TotalMilliseconds;
                 this.RaisePropertyChanged("NowMiliSeconds");
             }
 
             if (lastState != mp3MediaElement.MediaPlayer.PlaybackSession.PlaybackState)
             {
-                nowTime = (long)Convert.ToDouble(this.mp3MediaElement.MediaPlayer.PlaybackSession.Position.TotalMilliseconds);
+                nowTime = (long)this.mp3MediaElement.MediaPlayer.PlaybackSession.Position.TotalMilliseconds;
                 if (nowTime >= totalTime - 1)
                     nowTime = 0;
                 this.RaisePropertyChanged("NowMiliSeconds");
@@ -159,8 +158,7 @@ namespace QuariLor
                 {
                     await RecordProcess();
 
-                    var captureMp3Task = capture.StartRecordToStreamAsync(MediaEncodingProfile.CreateMp3(AudioEncodingQuality.Auto), buffer);
-                    await captureMp3Task;
+                    await capture.StartRecordToStreamAsync(MediaEncodingProfile.CreateMp3(AudioEncodingQuality.Auto), buffer);
                     if (record) throw new System.InvalidOperationException();
                     recStartTime = DateTime.Now.Ticks;
                     record = true;

@@ -45,7 +45,6 @@ namespace NORROTO.Utilities
         /// </summary>
         public static void EnableLogFile()
         {
-            string _msg = String.Empty;
             string _funName = MethodBase.GetCurrentMethod().Name;
 
             try
@@ -63,7 +62,6 @@ namespace NORROTO.Utilities
         /// </summary>
         public static void CloseLogFile()
         {
-            string _msg = String.Empty;
             string _funName = MethodBase.GetCurrentMethod().Name;
 
             try

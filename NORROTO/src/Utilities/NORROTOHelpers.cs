@@ -166,7 +166,7 @@ namespace NORROTO.Utilities
                         NORROTO_Form.ShowDialog();
                     }
                 }
-                catch (ThreadAbortException _)
+                catch (ThreadAbortException)
                 {
                     _msg = string.Format("[{0:yyyy-MM-dd HH:mm:ss}][INF][{1}] NORROTO GUI Mode End ...", DateTime.Now, _funName);
                     Console.WriteLine(_msg);
@@ -190,9 +190,6 @@ namespace NORROTO.Utilities
         /// </summary>
         private static void InitializeGUI(ref System.Windows.Forms.Form NORROTO_Form)
         {
-            string _msg = String.Empty;
-            string _funName = MethodBase.GetCurrentMethod().Name;
-
             NORROTO_Form.Text = !string.IsNullOrEmpty(progressbarTitle) && progressbarStyle ? progressbarTitle : NORROTOConfiguration.NORROTO_Caption;
             NORROTO_Form.AutoSize = false;
             NORROTO_Form.FormBorderStyle = FormBorderStyle.FixedDialog;
@@ -237,7 +234,7 @@ namespace NORROTO.Utilities
                         installscript?.Close();
                     }
                 }
-                catch (Exception _) {}
+                catch (Exception) {}
             }
 
             Environment.Exit(0x9d);
@@ -390,7 +387,7 @@ namespace NORROTO.Utilities
                         switch (node.Name.ToLower())
                         {
                             case "title":
-                                progressbarTitle = node.InnerText.ToString();
+                                progressbarTitle = node.InnerText;
                                 break;
                             case "stage":
                                 progressbarStage = int.Parse(node.InnerText);
