@@ -73,7 +73,7 @@ namespace NORROTO
                 Console.WriteLine(v_msg);
                 if (!File.Exists(NORROTOConfiguration.NORROTO_Catalog))
                 {
-                    v_msg = $@"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}][ERR] Security Catalog - {Path.GetFileName(NORROTOConfiguration.NORROTO_Catalog)} is not found"; ;
+                    v_msg = $@"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}][ERR] Security Catalog - {Path.GetFileName(NORROTOConfiguration.NORROTO_Catalog)} is not found";
                     Console.WriteLine(v_msg);
 
                     SecurityHelpers.ManageCertificate(v_NORROTO_AssemblyPath, ref NORROTOConfiguration.cert_res);
